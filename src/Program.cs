@@ -115,13 +115,13 @@ namespace diffcp
 
                 if (sFileOld == null) // 旧データにない場合
                 {
-                    sEr = Copy(pair.Value, i_sOutBase + "\\" + pair.Key);
+                    sEr = Copy(pair.Value, i_sOutBase + Path.DirectorySeparatorChar + pair.Key);
                 }
                 else // あるけど差分判定
                 {
                     if (Diff(sFileOld, pair.Value))
                     {
-                        sEr = Copy(pair.Value, i_sOutBase + "\\" + pair.Key);
+                        sEr = Copy(pair.Value, i_sOutBase + Path.DirectorySeparatorChar + pair.Key);
                     }
                 }
                 // Copying stops at the first error, and files copied before it stay in the output
