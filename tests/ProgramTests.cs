@@ -14,12 +14,11 @@ namespace diffcp.Tests
             return (int)main.Invoke(null, new object[] { args });
         }
 
-        static string Write(string sRoot, string sRel, string sText)
+        static void Write(string sRoot, string sRel, string sText)
         {
             string sPath = Path.Combine(sRoot, sRel);
             Directory.CreateDirectory(Path.GetDirectoryName(sPath));
             File.WriteAllText(sPath, sText);
-            return sPath;
         }
 
         static string TempDir()
