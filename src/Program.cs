@@ -88,7 +88,7 @@ namespace diffcp
                 // The key is the path with its base removed, so that the same file in both trees
                 // gets the same key. For example, base C:\new and file C:\new\a\b.txt give the key
                 // \a\b.txt.
-                o_list.Add(sFiles[i].Replace(i_sBase, ""), sFiles[i]);
+                o_list.Add(sFiles[i].Substring(i_sBase.Length), sFiles[i]);
             }
 
             // サブフォルダのファイル

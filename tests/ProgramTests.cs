@@ -41,12 +41,14 @@ namespace diffcp.Tests
             Write(sNew, "grown.txt", "abc");
             Write(sNew, "b/c/added.txt", "new");
             Write(sOld, "gone.txt", "old");
+            string sNested = sNew.TrimStart(Path.DirectorySeparatorChar) + ".txt";
+            Write(sNew, sNested, "nested");
 
             Assert.Equal(0, Run(sOld, sNew, sOut));
 
             string[] sCopied = Directory.GetFiles(sOut, "*", SearchOption.AllDirectories)
                 .Select(s => Path.GetRelativePath(sOut, s).Replace(Path.DirectorySeparatorChar, '/')).OrderBy(s => s, StringComparer.Ordinal).ToArray();
-            Assert.Equal(new[] { "a/sized.txt", "b/c/added.txt", "grown.txt" }, sCopied);
+            Assert.Equal(new[] { "a/sized.txt", "b/c/added.txt", "grown.txt", sNested }.OrderBy(s => s, StringComparer.Ordinal), sCopied);
             Assert.Equal("abd", File.ReadAllText(Path.Combine(sOut, "a", "sized.txt")));
             Assert.Equal("abc", File.ReadAllText(Path.Combine(sOut, "grown.txt")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(sOut, "b", "c", "added.txt")));
